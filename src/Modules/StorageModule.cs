@@ -1,0 +1,48 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.IO;
+using VikingEngine;
+using static JsonHelper.Json;
+
+namespace Server.Modules
+{
+    public static class StorageModule
+    {
+        private static DirectoryInfo authenticationDir = new DirectoryInfo(System.Environment.CurrentDirectory).SubDir("storage");
+
+        public static void SaveUser(JObject json)
+        {
+            var (success, id) = Unmake<int>(json, "user_id");
+
+            if (success)
+            {
+                if (!authenticationDir.Exists)
+                {
+                    authenticationDir.Create();
+                    authenticationDir.Refresh();
+                }
+
+                File.WriteAllText(authenticationDir.SubFile(id.ToString()).FullName, json.ToString());
+            }
+        }
+
+        public static JObject LoadUser(JObject json)
+        {
+            var (success, id) = Unmake<int>(json, "id");
+            
+            if (success)
+            {
+                var @file = authenticationDir.SubFile(id.ToString());
+
+                if (@file.Exists)
+                {
+                    JObject loadedData = Make(File.ReadAllText(@file.FullName));
+                    loadedData.Add("user_exists", true);
+                    return loadedData;
+                }
+            }
+                
+            return Make("user_exists", false);
+        }
+    }
+}
