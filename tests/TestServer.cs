@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
+using Server;
+using VikingEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    // Runs ServerGame on port 12537 with its loop stepped by the test, in a folder of its own.
+    public class TestServer : IDisposable
+    {
+        public readonly HeadlessEngineProvider engine = new HeadlessEngineProvider(120);
+        public readonly ServerGame game;
+
+        static TestServer()
+        {
+            Environment.CurrentDirectory = Directory.CreateTempSubdirectory().FullName;
+        }
+
+        public TestServer()
+        {
+            Engine.SetEngineProvider(engine);
+            game = new ServerGame();
+            game.OnStart();
+            Tick(0.01f);
+        }
+
+        public void Tick(float seconds)
+        {
+            engine.Tick(game, seconds);
+        }
+
+        public void Dispose()
+        {
+            game.OnClosing();
+        }
+    }
+
+    public class TestClient : IDisposable
+    {
+        private readonly TestServer server;
+        private readonly TcpClient tcp = new TcpClient("localhost", 12537);
+        private readonly StreamWriter writer;
+        private readonly BlockingCollection<JObject> received = new BlockingCollection<JObject>();
+
+        public TestClient(TestServer server)
+        {
+            this.server = server;
+            writer = new StreamWriter(tcp.GetStream()) { AutoFlush = true };
+            var reader = new StreamReader(tcp.GetStream());
+            Engine.NewSafeThread(() =>
+            {
+                while (reader.ReadLine() is string line)
+                {
+                    received.Add(JObject.Parse(line));
+                }
+            }).Start();
+        }
+
+        public void Call(string func, JObject data)
+        {
+            writer.WriteLine(new JObject { ["func"] = func, ["data"] = data }.ToString(Newtonsoft.Json.Formatting.None));
+        }
+
+        public JObject Login(string username, string secret = "secret", string version = "vSA1.0")
+        {
+            var token = new JObject { ["username"] = username, ["secret"] = secret }.ToString();
+            Call("authenticate", new JObject { ["token"] = token, ["version"] = version });
+            return Expect(m => (string)m["func"] == "exit_reason" || (string)m["data"]?["message"] == username + " has joined the game!");
+        }
+
+        // Steps the server until a message that matches arrives, and returns it; null when none came.
+        public JObject Expect(Func<JObject, bool> match, int ticks = 300)
+        {
+            for (int i = 0; i < ticks; i++)
+            {
+                server.Tick(0.01f);
+                while (received.TryTake(out var message, 5))
+                {
+                    if (match(message))
+                    {
+                        return message;
+                    }
+                }
+            }
+            return null;
+        }
+
+        public void Dispose()
+        {
+            tcp.Close();
+        }
+    }
+}
