@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Server;
 using VikingEngine;
@@ -17,7 +21,8 @@ namespace Tests
         public readonly HeadlessEngineProvider engine = new HeadlessEngineProvider(120);
         public readonly ServerGame game;
 
-        static TestServer()
+        [ModuleInitializer]
+        internal static void UseTempFolder()
         {
             Environment.CurrentDirectory = Directory.CreateTempSubdirectory().FullName;
         }
@@ -33,6 +38,21 @@ namespace Tests
         public void Tick(float seconds)
         {
             engine.Tick(game, seconds);
+        }
+
+        public GameObject Player(string name)
+        {
+            return game.worldScene.GameObjects.FirstOrDefault(go => go.Name == name);
+        }
+
+        public bool Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 300 && !condition(); i++)
+            {
+                Tick(0.01f);
+                Thread.Sleep(5);
+            }
+            return condition();
         }
 
         public void Dispose()
@@ -59,19 +79,43 @@ namespace Tests
                 {
                     received.Add(JObject.Parse(line));
                 }
+                received.CompleteAdding();
             }).Start();
+        }
+
+        public bool Closed => received.IsAddingCompleted;
+
+        public static Func<JObject, bool> Synced(string name)
+        {
+            return m => (string)m["sync"]?["name"] == name;
+        }
+
+        public static Func<JObject, bool> Message(string message)
+        {
+            return m => (string)m["data"]?["message"] == message;
+        }
+
+        public void Send(JObject json)
+        {
+            writer.WriteLine(json.ToString(Formatting.None));
         }
 
         public void Call(string func, JObject data)
         {
-            writer.WriteLine(new JObject { ["func"] = func, ["data"] = data }.ToString(Newtonsoft.Json.Formatting.None));
+            Send(new JObject { ["func"] = func, ["data"] = data });
         }
 
+        public void Move(GameObject gameObject, float x, float y)
+        {
+            Send(new JObject { ["move"] = new JObject { ["id"] = gameObject.Id.ToString(), ["x"] = x, ["y"] = y } });
+        }
+
+        // Logs in and returns the join announcement, or the exit_reason.
         public JObject Login(string username, string secret = "secret", string version = "vSA1.0")
         {
             var token = new JObject { ["username"] = username, ["secret"] = secret }.ToString();
             Call("authenticate", new JObject { ["token"] = token, ["version"] = version });
-            return Expect(m => (string)m["func"] == "exit_reason" || (string)m["data"]?["message"] == username + " has joined the game!");
+            return Expect(m => (string)m["func"] == "exit_reason" || Message(username + " has joined the game!")(m));
         }
 
         // Steps the server until a message that matches arrives, and returns it; null when none came.

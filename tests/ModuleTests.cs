@@ -1,0 +1,33 @@
+using System.IO;
+using Server.Modules;
+using Xunit;
+using static JsonHelper.Json;
+
+namespace Tests
+{
+    public class ModuleTests
+    {
+        [Fact]
+        public void AuthenticationRegistersAndChecksSecrets()
+        {
+            var ann = AuthenticationModule.Authenticate(Make("username", "Ann", "secret", "s"));
+            var bo = AuthenticationModule.Authenticate(Make("username", "Bo", "secret", "s"));
+            Assert.Equal((int)ann["id"] + 1, (int)bo["id"]);
+            Assert.True(File.Exists("authentication/Ann"));
+
+            var again = AuthenticationModule.Authenticate(Make("username", "ANN", "secret", "s"));
+            Assert.Equal((true, (int)ann["id"], "Ann"), ((bool)again["success"], (int)again["id"], (string)again["username"]));
+            Assert.False((bool)AuthenticationModule.Authenticate(Make("username", "Ann", "secret", "x"))["success"]);
+            Assert.False((bool)AuthenticationModule.Authenticate(Make("username", "../Cy", "secret", "s"))["success"]);
+            Assert.False(File.Exists("Cy"));
+        }
+
+        [Fact]
+        public void UnmakeFailsOnMissingNullOrWrongValues()
+        {
+            Assert.False(Unmake<int>(Make("a", 1), "b").Item1);
+            Assert.False(Unmake<string>(Make("a", null), "a").Item1);
+            Assert.Equal((false, 0, null), Unmake<int, string>(Make("a", "x", "b", "y"), "a", "b"));
+        }
+    }
+}
