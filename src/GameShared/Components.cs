@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using VikingEngine;
 using VikingEngine.Network.Components;
+using VikingEngine.Network.Manager;
 using static JsonHelper.Json;
 
 namespace GameShared.Components
@@ -29,16 +30,16 @@ namespace GameShared.Components
             I = this;
         }
 
+        private NetworkManagerServer Net => GameObject.GetComponent<NetworkComponent>().Manager;
+
         public void SendMessageServer(string message)
         {
-            var net = GameObject.GetComponent<NetworkComponent>().Manager;
-            SendMessageServer(message, net.Connections.Select(c => c.id).ToArray());
+            SendMessageServer(message, Net.Connections.Select(c => c.id).ToArray());
         }
 
         public void SendMessageServer(string message, params Guid[] clientIds)
         {
-            var net = GameObject.GetComponent<NetworkComponent>().Manager;
-            net.InvokeFunc("receive_message", Make("type", "server", "message", message), clientIds);
+            Net.InvokeFunc("receive_message", Make("type", "server", "message", message), clientIds);
         }
     }
 }
