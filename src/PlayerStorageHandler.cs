@@ -20,6 +20,7 @@ namespace Server
         private string token;
         private Guid playerGuid;
         private readonly ServerGame game;
+        private bool loaded;
 
         private PlayerStats Stats => GameObject.GetComponent<PlayerStats>();
         private Vector2 Position
@@ -75,6 +76,11 @@ namespace Server
         
         public void Save()
         {
+            if (!loaded)
+            {
+                return;
+            }
+
             Console.WriteLine($"Saving Player {databaseId}");
             var json = Make(
                 "user_id", databaseId, 
@@ -102,6 +108,11 @@ namespace Server
 
         void LoadUser(JObject data)
         {
+            if (GameObject.Scene == null)
+            {
+                return;
+            }
+
             var (success, userExists, gold, Hp, posX, posY, weaponId, armorId) = Unmake<bool, int, int, float, float, string, string>(data, "user_exists", "gold", "hp", "pos_x", "pos_y", "weapon_id", "armor_id");
 
             if (success && userExists)
@@ -118,6 +129,7 @@ namespace Server
                 SetDefault();
             }
 
+            loaded = true;
             Sync();
         }
 

@@ -159,12 +159,17 @@ namespace Server
         {
             var (success, fetched, id, username) = JsonHelper.Json.Unmake<bool, int, string>(data, "success", "id", "username");
 
+            if (!net.Connections.Any(c => c.id == clientId))
+            {
+                return;
+            }
+
             bool noWorldCollisions = false;
             
             if (success && fetched)
             {
                 noWorldCollisions = playerGameobjects.Count < 1 || playerGameobjects.All(go => go.Value.Name.ToLower() != username.ToLower());
-                if (noWorldCollisions)
+                if (noWorldCollisions && playerGameobjects.Count < MAX_USERS)
                 {
                     Console.WriteLine($"User with id {id} and username {username} was successfully authenticated");
 
@@ -192,6 +197,10 @@ namespace Server
             else if (!noWorldCollisions)
             {
                 SendExitReason("Someone else with your username was already logged in to this server.", clientId);
+            }
+            else
+            {
+                SendExitReason($"The server was full. ({playerGameobjects.Count}/{MAX_USERS})", clientId);
             }
             
             Console.WriteLine($"Authentication failed, kicking {clientId}");

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using GameShared.Components;
 using GameShared.JsonContentLoader;
 using Newtonsoft.Json.Linq;
@@ -122,6 +123,16 @@ namespace Tests
             stats.Gold = 7;
             client.Dispose();
             Assert.True(server.Until(() => File.ReadAllText(file).Contains("\"gold\": 7")));
+
+            // joins and leaves in the same tick, before its storage is loaded
+            var quick = new TestClient(server);
+            quick.Authenticate("dora");
+            Thread.Sleep(100);
+            server.Tick(0.01f);
+            Thread.Sleep(1000);
+            quick.Dispose();
+            Thread.Sleep(100);
+            server.Tick(0.01f);
             using var again = new TestClient(server);
             again.Login("dora");
             Assert.True(server.Until(() => server.Player("dora").GetComponent<PlayerStats>().Gold == 7));
@@ -141,6 +152,13 @@ namespace Tests
             Assert.NotNull(alice.Expect(Message("eric has disconnected.")));
             Assert.NotNull(alice.Expect(m => (string)m["desync"] == eric.Id.ToString()));
             Assert.Null(server.Player("eric"));
+
+            var gone = new TestClient(server);
+            gone.Authenticate("ivy");
+            gone.Dispose();
+            Assert.True(server.Until(() => File.Exists("authentication/ivy")));
+            using var ivy = new TestClient(server);
+            Assert.Equal("server", (string)ivy.Login("ivy")["data"]["type"]);
         }
 
         [Fact]

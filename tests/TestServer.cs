@@ -110,11 +110,16 @@ namespace Tests
             Send(new JObject { ["move"] = new JObject { ["id"] = gameObject.Id.ToString(), ["x"] = x, ["y"] = y } });
         }
 
-        // Logs in and returns the join announcement, or the exit_reason.
-        public JObject Login(string username, string secret = "secret", string version = "vSA1.0")
+        public void Authenticate(string username, string secret = "secret", string version = "vSA1.0")
         {
             var token = new JObject { ["username"] = username, ["secret"] = secret }.ToString();
             Call("authenticate", new JObject { ["token"] = token, ["version"] = version });
+        }
+
+        // Logs in and returns the join announcement, or the exit_reason.
+        public JObject Login(string username, string secret = "secret", string version = "vSA1.0")
+        {
+            Authenticate(username, secret, version);
             return Expect(m => (string)m["func"] == "exit_reason" || Message(username + " has joined the game!")(m));
         }
 

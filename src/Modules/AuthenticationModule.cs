@@ -5,6 +5,8 @@ using System.Linq;
 using GameShared;
 using VikingEngine;
 using System;
+using System.Security.Cryptography;
+using System.Text;
 using static JsonHelper.Json;
 
 namespace Server.Modules
@@ -12,6 +14,8 @@ namespace Server.Modules
     static class AuthenticationModule
     {
         private static DirectoryInfo authenticationDir = new DirectoryInfo(System.Environment.CurrentDirectory).SubDir("authentication");
+
+        private const int HashIterations = 210000;
 
         private static List<string> _users;
 
@@ -42,6 +46,19 @@ namespace Server.Modules
                 && name.IndexOf(Path.AltDirectorySeparatorChar) < 0;
         }
 
+        private static string HashSecret(string secret, string salt = null)
+        {
+            salt ??= Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
+            return salt + ":" + Convert.ToHexStringLower(Rfc2898DeriveBytes.Pbkdf2(secret, Convert.FromHexString(salt), HashIterations, HashAlgorithmName.SHA512, 64));
+        }
+
+        private static bool IsSecret(string secret, string hash)
+        {
+            var salt = hash.Split(':')[0];
+            return salt == hash ? hash == secret.CalculateSHA512()
+                : CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(HashSecret(secret, salt)), Encoding.UTF8.GetBytes(hash));
+        }
+
         public static bool DoesUserExist(string name)
         {
             return Users.Any(n => n.ToLower() == name.ToLower());
@@ -59,30 +76,37 @@ namespace Server.Modules
                 }
 
                 authenticationDir.Refresh();
-                string hash = secret.CalculateSHA512();
 
-                var userFile = authenticationDir.GetFiles().FirstOrDefault(@file => @file.Name.ToLower() == username.ToLower());
-                if (userFile == null)
+                FileInfo userFile;
+                lock (authenticationDir)
                 {
-                    if (!IsPlainFileName(username))
+                    userFile = authenticationDir.GetFiles().FirstOrDefault(@file => @file.Name.ToLower() == username.ToLower());
+                    if (userFile == null)
                     {
-                        return Make("success", false, "id", -1, "username", username);
-                    }
+                        if (!IsPlainFileName(username))
+                        {
+                            return Make("success", false, "id", -1, "username", username);
+                        }
 
-                    userFile = authenticationDir.SubFile(username);
-                    int id = authenticationDir.GetFiles().Length + 1;
-                    
-                    Users.Add(username);
-                    
-                    File.WriteAllText(userFile.FullName, $"{hash}\n{id}");
-                    return Make("success", true, "id", id, "username", username);
+                        userFile = authenticationDir.SubFile(username);
+                        int id = authenticationDir.GetFiles().Length + 1;
+                        
+                        Users.Add(username);
+                        
+                        File.WriteAllText(userFile.FullName, $"{HashSecret(secret)}\n{id}");
+                        return Make("success", true, "id", id, "username", username);
+                    }
                 }
 
                 username = userFile.Name;
 
                 var lines = File.ReadAllText(userFile.FullName).Split('\n');
-                if (lines[0] == hash)
+                if (IsSecret(secret, lines[0]))
                 {
+                    if (!lines[0].Contains(':'))
+                    {
+                        File.WriteAllText(userFile.FullName, $"{HashSecret(secret)}\n{lines[1]}");
+                    }
                     return Make("success", true, "id", int.Parse(lines[1]), "username", username);
                 }
             }
