@@ -54,9 +54,8 @@ namespace Server.Modules
 
         private static bool IsSecret(string secret, string hash)
         {
-            var salt = hash.Split(':')[0];
-            return salt == hash ? hash == secret.CalculateSHA512()
-                : CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(HashSecret(secret, salt)), Encoding.UTF8.GetBytes(hash));
+            return !hash.Contains(':') ? hash == secret.CalculateSHA512()
+                : CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(HashSecret(secret, hash.Split(':')[0])), Encoding.UTF8.GetBytes(hash));
         }
 
         public static bool DoesUserExist(string name)
