@@ -8,7 +8,7 @@ namespace Server.Modules
 {
     public static class StorageModule
     {
-        private static DirectoryInfo authenticationDir = new DirectoryInfo(System.Environment.CurrentDirectory).SubDir("storage");
+        private static DirectoryInfo storageDir = new DirectoryInfo(System.Environment.CurrentDirectory).SubDir("storage");
 
         public static void SaveUser(JObject json)
         {
@@ -16,13 +16,13 @@ namespace Server.Modules
 
             if (success)
             {
-                if (!authenticationDir.Exists)
+                if (!storageDir.Exists)
                 {
-                    authenticationDir.Create();
-                    authenticationDir.Refresh();
+                    storageDir.Create();
+                    storageDir.Refresh();
                 }
 
-                File.WriteAllText(authenticationDir.SubFile(id.ToString()).FullName, json.ToString());
+                File.WriteAllText(storageDir.SubFile(id.ToString()).FullName, json.ToString());
             }
         }
 
@@ -32,7 +32,7 @@ namespace Server.Modules
             
             if (success)
             {
-                var @file = authenticationDir.SubFile(id.ToString());
+                var @file = storageDir.SubFile(id.ToString());
 
                 if (@file.Exists)
                 {
