@@ -8,7 +8,7 @@ using Server.Builders;
 
 namespace Server
 {
-    public class EnemyZoneManager : VikingEngine.Component
+    public class EnemyZoneManager : Component
     {
         private Scene scene;
         private EnemyZone[] zones;

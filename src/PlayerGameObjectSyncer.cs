@@ -33,7 +33,7 @@ namespace Server
             base.Start();
         }
 
-        System.Collections.IEnumerator ResyncSynced()
+        IEnumerator ResyncSynced()
         {
             var connection = net.Connections.FirstOrDefault(c => c.id == clientId);
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using GameShared;
@@ -25,7 +26,7 @@ namespace Server
         const int MAX_USERS = 10;
 
         public readonly NetworkManagerServer net;
-        System.Collections.Generic.Dictionary<Guid, GameObject> playerGameobjects = new System.Collections.Generic.Dictionary<Guid, GameObject>();
+        Dictionary<Guid, GameObject> playerGameobjects = new Dictionary<Guid, GameObject>();
         
         public ServerGame() : base()
         {

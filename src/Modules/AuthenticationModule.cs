@@ -13,7 +13,7 @@ namespace Server.Modules
 {
     static class AuthenticationModule
     {
-        private static DirectoryInfo authenticationDir = new DirectoryInfo(System.Environment.CurrentDirectory).SubDir("authentication");
+        private static DirectoryInfo authenticationDir = new DirectoryInfo(Environment.CurrentDirectory).SubDir("authentication");
 
         private const int HashIterations = 210000;
 
@@ -79,7 +79,7 @@ namespace Server.Modules
                 FileInfo userFile;
                 lock (authenticationDir)
                 {
-                    userFile = authenticationDir.GetFiles().FirstOrDefault(@file => @file.Name.ToLower() == username.ToLower());
+                    userFile = authenticationDir.GetFiles().FirstOrDefault(file => file.Name.ToLower() == username.ToLower());
                     if (userFile == null)
                     {
                         if (!IsPlainFileName(username))

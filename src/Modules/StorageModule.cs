@@ -8,7 +8,7 @@ namespace Server.Modules
 {
     public static class StorageModule
     {
-        private static DirectoryInfo storageDir = new DirectoryInfo(System.Environment.CurrentDirectory).SubDir("storage");
+        private static DirectoryInfo storageDir = new DirectoryInfo(Environment.CurrentDirectory).SubDir("storage");
 
         public static void SaveUser(JObject json)
         {
@@ -32,11 +32,11 @@ namespace Server.Modules
             
             if (success)
             {
-                var @file = storageDir.SubFile(id.ToString());
+                var file = storageDir.SubFile(id.ToString());
 
-                if (@file.Exists)
+                if (file.Exists)
                 {
-                    JObject loadedData = Make(File.ReadAllText(@file.FullName));
+                    JObject loadedData = Make(File.ReadAllText(file.FullName));
                     loadedData.Add("user_exists", true);
                     return loadedData;
                 }
