@@ -99,18 +99,18 @@ namespace Server
                 #region Nearby players
                 List<GameObject> nearby = new List<GameObject>();
 
-                foreach (var pair in GameObject.Scene.FindGameObjectsWithinDistance(GameObject.Transform, SyncRange, "auto_sync"))
+                foreach (var gameObject in GameObject.Scene.FindGameObjectsWithinDistance(GameObject.Transform, SyncRange, "auto_sync"))
                 {
-                    if (unsynced.Contains(pair))
+                    if (unsynced.Contains(gameObject))
                     {
                         continue;
                     }
-                    if (synced.Contains(pair))
+                    if (synced.Contains(gameObject))
                     {
                         continue;
                     }
 
-                    nearby.Add(pair);
+                    nearby.Add(gameObject);
                 }
 
                 foreach (var gameObject in nearby)

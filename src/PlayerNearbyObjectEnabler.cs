@@ -24,26 +24,26 @@ namespace Server
 
             while (true)
             {
-                // get all enemies within range of player
+                // get all objects within range of player
                 var activeObjects = GameObject.Scene.FindGameObjectsWithinDistance(GameObject.Transform, ActiveRange, OnlyActiveWhileNearPlayer.tag)
                     .Where(go => go.GetComponent<OnlyActiveWhileNearPlayer>() != null)
                     .Select(go => go.GetComponent<OnlyActiveWhileNearPlayer>())
                     .ToList();
 
-                // remove previouslyActive enemies if they are too far away
-                foreach (var enemy in previouslyActive)
+                // remove previouslyActive objects if they are too far away
+                foreach (var activeObject in previouslyActive)
                 {
-                    if (!activeObjects.Contains(enemy))
+                    if (!activeObjects.Contains(activeObject))
                     {
-                        enemy.DeregisterPlayer(this);
+                        activeObject.DeregisterPlayer(this);
                     }
                 }
-                // add additional within range enemies
-                foreach (var enemy in activeObjects)
+                // add additional within range objects
+                foreach (var activeObject in activeObjects)
                 {
-                    if (!previouslyActive.Contains(enemy))
+                    if (!previouslyActive.Contains(activeObject))
                     {
-                        enemy.RegisterPlayer(this);
+                        activeObject.RegisterPlayer(this);
                     }
                 }
 

@@ -113,7 +113,7 @@ namespace Server
                 return;
             }
 
-            var (success, userExists, gold, Hp, posX, posY, weaponId, armorId) = Unmake<bool, int, int, float, float, string, string>(data, "user_exists", "gold", "hp", "pos_x", "pos_y", "weapon_id", "armor_id");
+            var (success, userExists, gold, hp, posX, posY, weaponId, armorId) = Unmake<bool, int, int, float, float, string, string>(data, "user_exists", "gold", "hp", "pos_x", "pos_y", "weapon_id", "armor_id");
 
             if (success && userExists)
             {
@@ -121,7 +121,7 @@ namespace Server
                 Position = new Vector2(posX, posY);
                 WeaponId = weaponId;
                 ArmorId = armorId;
-                this.Hp = Hp;
+                Hp = hp;
                 
             }
             else // load failed, apperantly no storage exists, so just setting some defaults
